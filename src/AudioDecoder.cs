@@ -65,6 +65,20 @@ namespace FFmpegLib
             }
         }
 
+        private void CleanUp()
+        {
+            // FFmpeg's free functions skip a null pointer and set the field back to null.
+            fixed (AVFrame** avFrame = &frame)
+            {
+                ffmpeg.av_frame_free(avFrame);
+            }
+            fixed (AVCodecContext** context = &codec_context)
+            {
+                ffmpeg.avcodec_free_context(context);
+            }
+            CleanedUp = true;
+        }
+
         public void Close()
         {
             logger.TraceEvent(TraceEventType.Verbose, 0, "AudioDecoder::Close()");

@@ -32,6 +32,23 @@ namespace FFmpegLib
 
         }
 
+        private void CleanUp()
+        {
+            if (fifo != null)
+            {
+                ffmpeg.av_audio_fifo_free(fifo);
+                fifo = null;
+            }
+            fixed (SwrContext** swrContext = &swr_ctx)
+            {
+                ffmpeg.swr_free(swrContext);
+            }
+            fixed (AVCodecContext** context = &enc_ctx)
+            {
+                ffmpeg.avcodec_free_context(context);
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);

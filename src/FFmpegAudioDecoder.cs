@@ -36,8 +36,8 @@ namespace FFmpegLib
                 if ((IntPtr)avCodec1 == IntPtr.Zero)
                     throw new Exception("Unsupported audio codec format!");
                 this.codec_context = Module1.avcodec_alloc_context3(avCodec1);
-                *(int*)((IntPtr)(void*)this.codec_context + 344) = srcParams.SampleRate;
-                *(int*)((IntPtr)(void*)this.codec_context + 348) = srcParams.Channels;
+                this.codec_context->sample_rate = srcParams.SampleRate;
+                this.codec_context->channels = srcParams.Channels;
                 // Sample rate and channel count must be written into the context before
                 // avcodec_open2, because the codec reads them when it opens.
                 if (Module1.avcodec_open2(this.codec_context, this.codec, (AVDictionary**)null) < 0)
@@ -69,6 +69,15 @@ namespace FFmpegLib
                 Module1.avcodec_flush_buffers(codecContext);
             this.CleanUp();
             GC.KeepAlive(this);
+        }
+
+        private void CleanUp()
+        {
+            fixed (AVFrame** avFrame = &this.frame)
+                Module1.av_frame_free(avFrame);
+            fixed (AVCodecContext** codecContext = &this.codec_context)
+                Module1.avcodec_free_context(codecContext);
+            this.CleanedUp = true;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -75,6 +75,22 @@ namespace FFmpegLib
             }
         }
 
+        /// <summary>
+        /// Sends the null frame that drains the encoder; the buffered packets go to DataEncoded.
+        /// </summary>
+        private void FlushEncoder() => this.EncodeFrame(null);
+
+        private void CleanUp()
+        {
+            this.initialized = false;
+            fixed (AVCodecContext** codecContext = &this.encoder_ctx)
+                Module1.avcodec_free_context(codecContext);
+            Module1.sws_freeContext(this.sws_ctx);
+            this.sws_ctx = null;
+            fixed (AVFrame** avFrame = &this.frame)
+                Module1.av_frame_free(avFrame);
+        }
+
         private bool EncodeFrame(AVFrame* frame)
         {
             if (!this.initialized)
@@ -152,6 +168,18 @@ namespace FFmpegLib
             // The counter advances in both modes.
             this.frameNum = frameNum + 1L;
             return num;
+        }
+
+        /// <summary>
+        /// The inverse of GetFramePts: microseconds with original timestamps, else the pts in the
+        /// encoder's time base.
+        /// </summary>
+        private double GetPacketTime(AVPacket* packet, [MarshalAs(UnmanagedType.U1)] bool useOriginalTs)
+        {
+            if (useOriginalTs)
+                return packet->pts / 1000000.0;
+            AVRational timeBase = this.encoder_ctx->time_base;
+            return packet->pts * (double)timeBase.num / timeBase.den;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -46,16 +46,15 @@ namespace FFmpegLib
                 this.decoder_ctx = Module1.avcodec_alloc_context3(avCodec);
                 Size size = codecSets.Resolution;
                 int width2 = size.Width;
-                *(int*)((IntPtr)(void*)this.decoder_ctx + 92) = width2;
+                this.decoder_ctx->width = width2;
                 size = codecSets.Resolution;
                 int height1 = size.Height;
-                *(int*)((IntPtr)(void*)this.decoder_ctx + 96) = height1;
+                this.decoder_ctx->height = height1;
                 if (codecSets.LowLatency)
                 {
                     // 524288 is 1 << 19, the low-delay flag bit, which is ORed into the context
                     // flags so the other flags are kept.
-                    IntPtr num2 = (IntPtr)(void*)this.decoder_ctx + 60;
-                    *(int*)num2 = *(int*)num2 | 524288;
+                    this.decoder_ctx->flags |= 524288;
                 }
                 // This throws on a negative result, and the catch below frees the context.
                 LibAvException.ThrowIfError(Module1.avcodec_open2(this.decoder_ctx, avCodec, (AVDictionary**)null), "avcodec_open2");
@@ -137,6 +136,19 @@ namespace FFmpegLib
             GC.KeepAlive(this);
         }
 
+        private void CleanUp()
+        {
+            this.initialized = false;
+            fixed (AVCodecContext** codecContext = &this.decoder_ctx)
+                Module1.avcodec_free_context(codecContext);
+            fixed (AVFrame** avFrame = &this.frame)
+                Module1.av_frame_free(avFrame);
+            fixed (AVFrame** avFrame = &this.scaledFrame)
+                Module1.av_frame_free(avFrame);
+            Module1.sws_freeContext(this.sws_ctx);
+            this.sws_ctx = null;
+        }
+
         public void Close()
         {
             FFmpegLib.H264Decoder.logger.TraceEvent(TraceEventType.Verbose, 0, "H264Decoder::Close()");
@@ -153,9 +165,9 @@ namespace FFmpegLib
             if (cloneFrame)
             {
                 source = Module1.av_frame_alloc();
-                *(int*)((IntPtr)(void*)source + 68) = *(int*)((IntPtr)(void*)frame + 68);
-                *(int*)((IntPtr)(void*)source + 72) = *(int*)((IntPtr)(void*)frame + 72);
-                *(int*)((IntPtr)(void*)source + 80) = *(int*)((IntPtr)(void*)frame + 80);
+                source->width = frame->width;
+                source->height = frame->height;
+                source->format = frame->format;
                 // The width, height and format fields must be set before av_frame_get_buffer,
                 // because it sizes the planes from them.
                 LibAvException.ThrowIfError(Module1.av_frame_get_buffer(source, 0), "av_frame_get_buffer");
@@ -169,9 +181,7 @@ namespace FFmpegLib
             {
                 do
                 {
-                    // Plane pointers are read as 32-bit ints, so this layout only holds in a
-                    // 32-bit process.
-                    FrameBuffer frameBuffer = new FrameBuffer((IntPtr)(*(int*)((IntPtr)(void*)source + num * 4)), *(int*)((IntPtr)(void*)source + num * 4 + 32));
+                    FrameBuffer frameBuffer = new FrameBuffer((IntPtr)source->data[num], source->linesize[num]);
                     buffer[num] = frameBuffer;
                     ++num;
                 }
@@ -180,7 +190,7 @@ namespace FFmpegLib
             PixFormat pixFormat = PixFormat.Unknown;
             // A native format that is not listed becomes PixFormat.Unknown, but the frame is still
             // returned.
-            switch ((AVPixelFormat)(*(int*)((IntPtr)(void*)source + 80)))
+            switch ((AVPixelFormat)source->format)
             {
                 case AVPixelFormat.AV_PIX_FMT_YUV420P:
                     pixFormat = PixFormat.I420;
@@ -208,7 +218,7 @@ namespace FFmpegLib
                     break;
             }
             GC.KeepAlive(this);
-            return new FFVideoFrame(buffer, time, *(int*)((IntPtr)(void*)source + 68), *(int*)((IntPtr)(void*)source + 72), pixFormat);
+            return new FFVideoFrame(buffer, time, source->width, source->height, pixFormat);
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -1,5 +1,8 @@
 using MediaToolkit.Core;
+using System;
+using System.Collections.Generic;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 
 namespace FFmpegLib
 {
@@ -12,6 +15,40 @@ namespace FFmpegLib
         public static VideoCodecDescription[] GetVideoEncoders(VideoCodingFormat videoFormat)
         {
             return GetVideoEncoders(videoFormat, PixFormat.Unknown);
+        }
+
+        /// <summary>
+        /// Every FFmpeg encoder of the format that takes the pixel format; PixFormat.Unknown takes
+        /// them all.
+        /// </summary>
+        public static unsafe VideoCodecDescription[] GetVideoEncoders(VideoCodingFormat videoFormat, PixFormat pixFormat)
+        {
+            AVCodecID codecId = GetVideoCodecId(videoFormat);
+            AVPixelFormat avPixelFormat = GetAVPixelFormat(pixFormat);
+            List<VideoCodecDescription> encoders = new List<VideoCodecDescription>();
+            void* opaque = null;
+            AVCodec* codec;
+            while ((codec = Module1.av_codec_iterate(&opaque)) != null)
+            {
+                if (codec->id != codecId || Module1.av_codec_is_encoder(codec) == 0)
+                    continue;
+                if (pixFormat != PixFormat.Unknown)
+                {
+                    // pix_fmts ends with AV_PIX_FMT_NONE; an encoder without the list is left out.
+                    AVPixelFormat* pixFmts = codec->pix_fmts;
+                    while (pixFmts != null && *pixFmts != AVPixelFormat.AV_PIX_FMT_NONE && *pixFmts != avPixelFormat)
+                        ++pixFmts;
+                    if (pixFmts == null || *pixFmts != avPixelFormat)
+                        continue;
+                }
+                encoders.Add(new VideoCodecDescription
+                {
+                    Name = Marshal.PtrToStringAnsi((IntPtr)codec->name),
+                    Description = Marshal.PtrToStringAnsi((IntPtr)codec->long_name),
+                    Format = videoFormat,
+                });
+            }
+            return encoders.ToArray();
         }
 
         public static VideoCodecDescription[] GetH264Encoders()

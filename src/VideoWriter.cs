@@ -42,6 +42,17 @@ namespace FFmpegLib
             GC.KeepAlive(this);
         }
 
+        private void CleanUp()
+        {
+            this.initialized = false;
+            Module1.avformat_free_context(this.fmt_ctx);
+            this.fmt_ctx = null;
+            fixed (byte** data = &this.extradata)
+                Module1.av_freep(data);
+            fixed (sbyte** name = &this.filename)
+                Module1.av_freep(name);
+        }
+
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
