@@ -16,6 +16,31 @@ namespace FFmpegLib
 
         public FFLogger()
         {
+            FFLogger.traceSource = TraceManager.GetTrace("MediaToolkit.FFmpeg");
+            FFLogger.logHandle = GCHandle.Alloc(new AvLogDelegate(FFLogger.LogCallback));
+            Module1.av_log_set_callback(Marshal.GetFunctionPointerForDelegate((Delegate)FFLogger.logHandle.Target));
+        }
+
+        /// <summary>
+        /// Traces each message that FFmpeg's log level lets through, with the event type of its level.
+        /// </summary>
+        private static void LogCallback(void* avcl, int level, sbyte* fmt, sbyte* vl)
+        {
+            if (level > Module1.av_log_get_level())
+                return;
+            sbyte* line = stackalloc sbyte[1024];
+            int printPrefix = 1;
+            Module1.av_log_format_line(avcl, level, fmt, vl, line, 1024, &printPrefix);
+            TraceEventType eventType = TraceEventType.Verbose;
+            if (level <= (int)LogLevel.Fatal)
+                eventType = TraceEventType.Critical;
+            else if (level <= (int)LogLevel.Error)
+                eventType = TraceEventType.Error;
+            else if (level <= (int)LogLevel.Warning)
+                eventType = TraceEventType.Warning;
+            else if (level <= (int)LogLevel.Info)
+                eventType = TraceEventType.Information;
+            FFLogger.traceSource.TraceEvent(eventType, 0, new string(line).TrimEnd('\n'));
         }
 
         private void DisposeManaged() => CleanUp();
@@ -32,6 +57,8 @@ namespace FFmpegLib
             // This guard makes CleanUp safe to call more than once.
             if (!FFLogger.logHandle.IsAllocated)
                 return;
+            // FFmpeg gets its own callback back first, so it never calls the freed delegate.
+            Module1.av_log_set_callback(Module1.av_log_default_callback);
             FFLogger.logHandle.Free();
         }
 

@@ -41,6 +41,12 @@ namespace FFmpeg.AutoGen
         [DllImport(avutil)] public static extern void av_audio_fifo_free(AVAudioFifo* af);
         [DllImport(avutil)] public static extern int av_strerror(int errnum, byte* errbuf, ulong errbuf_size);
         [DllImport(avutil)] public static extern void av_log_set_level(int level);
+        [DllImport(avutil)] public static extern int av_log_get_level();
+        [DllImport(avutil)] public static extern void av_log_set_callback(IntPtr callback);
+        [DllImport(avutil)] public static extern int av_log_format_line(void* ptr, int level, sbyte* fmt, sbyte* vl, sbyte* line, int line_size, int* print_prefix);
+
+        /// <summary>The address of FFmpeg's own log callback, to hand back to av_log_set_callback.</summary>
+        public static IntPtr av_log_default_callback => NativeLibrary.GetExport(NativeLibrary.Load(avutil), "av_log_default_callback");
 
         [DllImport(swresample)] public static extern void swr_free(SwrContext** s);
 
