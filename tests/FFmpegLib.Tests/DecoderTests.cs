@@ -1,0 +1,58 @@
+using System;
+using System.Drawing;
+using MediaToolkit.Core;
+
+namespace FFmpegLib.Tests
+{
+    public unsafe class DecoderTests
+    {
+        [Fact]
+        public void FFmpegAudioDecoder_OpensMuLawAt8000HzMono()
+        {
+            using FFmpegAudioDecoder decoder = new FFmpegAudioDecoder();
+            decoder.Open(new AudioCodecSettings { SampleRate = 8000, Channels = 1 });
+            AVCodecContext* context = (AVCodecContext*)Fields.Native(decoder, "codec_context");
+            Assert.Equal(8000, context->sample_rate);
+            Assert.Equal(1, context->channels);
+            decoder.Close();
+            Assert.True(Fields.Native(decoder, "codec_context") == null);
+        }
+
+        [Fact]
+        public void FFmpegAudioDecoder_WithoutChannels_ThrowsAndLeavesNothingAllocated()
+        {
+            using FFmpegAudioDecoder decoder = new FFmpegAudioDecoder();
+            Exception error = Assert.Throws<Exception>(() => decoder.Open(new AudioCodecSettings { SampleRate = 8000, Channels = 0 }));
+            Assert.Equal("Unable to open audio codec", error.Message);
+            Assert.True(Fields.Native(decoder, "codec_context") == null);
+            Assert.True(Fields.Native(decoder, "frame") == null);
+        }
+
+        [Fact]
+        public void AudioDecoder_OpensAndCloses()
+        {
+            using AudioDecoder decoder = new AudioDecoder();
+            decoder.Open(new AudioEncoderSettings { SampleRate = 8000, Channels = 1 });
+            Assert.True(Fields.Native(decoder, "frame") != null);
+            decoder.Close();
+            Assert.True(Fields.Native(decoder, "frame") == null);
+        }
+
+        [Fact]
+        public void H264Decoder_SetupSetsSizeAndLowDelay_AndCloseFreesTheContext()
+        {
+            VideoCodecSettings settings = new VideoCodecSettings { Resolution = new Size(640, 480), LowLatency = true };
+            using H264Decoder decoder = new H264Decoder();
+            for (int i = 0; i < 2; i++)
+            {
+                decoder.Setup(settings);
+                AVCodecContext* context = (AVCodecContext*)Fields.Native(decoder, "decoder_ctx");
+                Assert.Equal(640, context->width);
+                Assert.Equal(480, context->height);
+                Assert.NotEqual(0, context->flags & (1 << 19));
+                decoder.Close();
+                Assert.True(Fields.Native(decoder, "decoder_ctx") == null);
+            }
+        }
+    }
+}
