@@ -73,7 +73,9 @@ namespace FFmpegLib
                     throw new Exception("Unsupported pixel format " + srcPixFormat.ToString());
                 AVFrame* avFrame1;
                 // The destination frame owns its own buffers, allocated with av_frame_get_buffer
-                // after the size and format are set.
+                // after the size and format are set; the one from an earlier Init is freed first.
+                fixed (AVFrame** avFrame = &this.destFrame)
+                    Module1.av_frame_free(avFrame);
                 this.destFrame = avFrame1 = Module1.av_frame_alloc();
                 avFrame1->width = destSize.Width;
                 avFrame1->height = destSize.Height;

@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 // FFmpeg's log callback and level are process-wide, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,6 +14,20 @@ namespace FFmpegLib.Tests
         {
             object value = owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
             return Pointer.Unbox(value);
+        }
+
+        private struct MallInfo2
+        {
+            public nuint arena, ordblks, smblks, hblks, hblkhd, usmblks, fsmblks, uordblks, fordblks, keepcost;
+        }
+
+        [DllImport("libc.so.6")] private static extern MallInfo2 mallinfo2();
+
+        /// <summary>The bytes the process holds from malloc, FFmpeg's frame buffers among them.</summary>
+        public static long HeapInUse()
+        {
+            MallInfo2 info = mallinfo2();
+            return (long)(info.uordblks + info.hblkhd);
         }
     }
 }
