@@ -7,8 +7,12 @@ namespace FFmpegLib
     /// A frame whose plane buffers sit in CPU memory; the caller supplies the buffers and their
     /// layout.
     /// </summary>
-    public class FFVideoFrame : VideoFrameBase
+    public unsafe class FFVideoFrame : VideoFrameBase, IDisposable
     {
+        // The decoder's copy of a frame, which the buffers point into; null when they point into
+        // the decoder's own frame.
+        internal AVFrame* clonedFrame;
+
         public FFVideoFrame(IFrameBuffer[] buffer, double time, int width, int height, PixFormat format)
         {
             this.Width = width;
@@ -19,5 +23,11 @@ namespace FFmpegLib
         }
 
         public override VideoDriverType DriverType => VideoDriverType.CPU;
+
+        public void Dispose()
+        {
+            fixed (AVFrame** avFrame = &this.clonedFrame)
+                Module1.av_frame_free(avFrame);
+        }
     }
 }

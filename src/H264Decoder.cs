@@ -157,7 +157,8 @@ namespace FFmpegLib
 
         /// <summary>
         /// With cloneFrame, the frame is copied into a newly allocated AVFrame so the result does
-        /// not share the decoder's reusable buffers.
+        /// not share the decoder's reusable buffers; the result owns that copy and frees it on
+        /// Dispose.
         /// </summary>
         private FFVideoFrame CreateVideoFrame(AVFrame* frame, double time, [MarshalAs(UnmanagedType.U1)] bool cloneFrame)
         {
@@ -170,8 +171,16 @@ namespace FFmpegLib
                 source->format = frame->format;
                 // The width, height and format fields must be set before av_frame_get_buffer,
                 // because it sizes the planes from them.
-                LibAvException.ThrowIfError(Module1.av_frame_get_buffer(source, 0), "av_frame_get_buffer");
-                LibAvException.ThrowIfError(Module1.av_frame_copy(source, frame), "av_frame_copy");
+                try
+                {
+                    LibAvException.ThrowIfError(Module1.av_frame_get_buffer(source, 0), "av_frame_get_buffer");
+                    LibAvException.ThrowIfError(Module1.av_frame_copy(source, frame), "av_frame_copy");
+                }
+                catch (Exception)
+                {
+                    Module1.av_frame_free(&source);
+                    throw;
+                }
             }
             int num = 0;
             // Only the first three planes are exposed; each FrameBuffer pairs a data pointer with
@@ -218,7 +227,7 @@ namespace FFmpegLib
                     break;
             }
             GC.KeepAlive(this);
-            return new FFVideoFrame(buffer, time, source->width, source->height, pixFormat);
+            return new FFVideoFrame(buffer, time, source->width, source->height, pixFormat) { clonedFrame = cloneFrame ? source : null };
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using MediaToolkit.Core;
 
 namespace FFmpegLib.Tests
@@ -53,6 +54,35 @@ namespace FFmpegLib.Tests
                 decoder.Close();
                 Assert.True(Fields.Native(decoder, "decoder_ctx") == null);
             }
+        }
+
+        [Fact]
+        public void H264Decoder_CloneOfAFrame_IsFreedOnFailureAndOnDispose()
+        {
+            using H264Decoder decoder = new H264Decoder();
+            MethodInfo createVideoFrame = typeof(H264Decoder).GetMethod("CreateVideoFrame", BindingFlags.NonPublic | BindingFlags.Instance);
+            AVFrame* frame = ffmpeg.av_frame_alloc();
+            frame->width = 1920;
+            frame->height = 1080;
+            frame->format = (int)AVPixelFormat.AV_PIX_FMT_BGRA;
+            object[] arguments = { Pointer.Box(frame, typeof(AVFrame*)), 1.5, true };
+
+            // The source has no buffers yet, so the copy fails after the clone's 8 MB are allocated.
+            long heap = Fields.HeapInUse();
+            Assert.Throws<TargetInvocationException>(() => createVideoFrame.Invoke(decoder, arguments));
+            Assert.InRange(Fields.HeapInUse() - heap, long.MinValue, 1920 * 1080 * 2);
+
+            // A clone has planes of its own with the source's pixels, and Dispose frees them.
+            Assert.Equal(0, ffmpeg.av_frame_get_buffer(frame, 0));
+            frame->data[0][0] = 42;
+            heap = Fields.HeapInUse();
+            FFVideoFrame clone = (FFVideoFrame)createVideoFrame.Invoke(decoder, arguments);
+            Assert.Equal(PixFormat.BGR32, clone.Format);
+            Assert.NotEqual((IntPtr)frame->data[0], clone.Buffer[0].Data);
+            Assert.Equal(42, *(byte*)clone.Buffer[0].Data);
+            clone.Dispose();
+            Assert.InRange(Fields.HeapInUse() - heap, long.MinValue, 1920 * 1080 * 2);
+            ffmpeg.av_frame_free(&frame);
         }
     }
 }
