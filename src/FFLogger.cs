@@ -18,7 +18,7 @@ namespace FFmpegLib
         {
             FFLogger.traceSource = TraceManager.GetTrace("MediaToolkit.FFmpeg");
             FFLogger.logHandle = GCHandle.Alloc(new AvLogDelegate(FFLogger.LogCallback));
-            Module1.av_log_set_callback(Marshal.GetFunctionPointerForDelegate((Delegate)FFLogger.logHandle.Target));
+            ffmpeg.av_log_set_callback(Marshal.GetFunctionPointerForDelegate((Delegate)FFLogger.logHandle.Target));
         }
 
         /// <summary>
@@ -26,11 +26,11 @@ namespace FFmpegLib
         /// </summary>
         private static void LogCallback(void* avcl, int level, sbyte* fmt, sbyte* vl)
         {
-            if (level > Module1.av_log_get_level())
+            if (level > ffmpeg.av_log_get_level())
                 return;
             sbyte* line = stackalloc sbyte[1024];
             int printPrefix = 1;
-            Module1.av_log_format_line(avcl, level, fmt, vl, line, 1024, &printPrefix);
+            ffmpeg.av_log_format_line(avcl, level, fmt, vl, line, 1024, &printPrefix);
             TraceEventType eventType = TraceEventType.Verbose;
             if (level <= (int)LogLevel.Fatal)
                 eventType = TraceEventType.Critical;
@@ -49,7 +49,7 @@ namespace FFmpegLib
         {
             // The LogLevel value is passed straight through, so its numbers must match the native
             // log level constants.
-            Module1.av_log_set_level((int)level);
+            ffmpeg.av_log_set_level((int)level);
         }
 
         private static void CleanUp()
@@ -58,7 +58,7 @@ namespace FFmpegLib
             if (!FFLogger.logHandle.IsAllocated)
                 return;
             // FFmpeg gets its own callback back first, so it never calls the freed delegate.
-            Module1.av_log_set_callback(Module1.av_log_default_callback);
+            ffmpeg.av_log_set_callback(ffmpeg.av_log_default_callback);
             FFLogger.logHandle.Free();
         }
 

@@ -27,7 +27,7 @@ namespace FFmpegLib
         public void Dispose()
         {
             fixed (AVFrame** avFrame = &this.clonedFrame)
-                Module1.av_frame_free(avFrame);
+                ffmpeg.av_frame_free(avFrame);
         }
     }
 }

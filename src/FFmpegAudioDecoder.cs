@@ -31,19 +31,19 @@ namespace FFmpegLib
             {
                 // The decoder is always the mu-law PCM one; the codec in the settings is never
                 // consulted, and only the sample rate and channels are used.
-                AVCodec* avCodec1 = Module1.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_PCM_MULAW);
+                AVCodec* avCodec1 = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_PCM_MULAW);
                 this.codec = avCodec1;
                 if ((IntPtr)avCodec1 == IntPtr.Zero)
                     throw new Exception("Unsupported audio codec format!");
-                this.codec_context = Module1.avcodec_alloc_context3(avCodec1);
+                this.codec_context = ffmpeg.avcodec_alloc_context3(avCodec1);
                 this.codec_context->sample_rate = srcParams.SampleRate;
                 this.codec_context->channels = srcParams.Channels;
                 // Sample rate and channel count must be written into the context before
                 // avcodec_open2, because the codec reads them when it opens.
-                if (Module1.avcodec_open2(this.codec_context, this.codec, (AVDictionary**)null) < 0)
+                if (ffmpeg.avcodec_open2(this.codec_context, this.codec, (AVDictionary**)null) < 0)
                     throw new Exception("Unable to open audio codec");
                 AVFrame* avFrame;
-                this.frame = avFrame = Module1.av_frame_alloc();
+                this.frame = avFrame = ffmpeg.av_frame_alloc();
                 if ((IntPtr)avFrame == IntPtr.Zero)
                     throw new Exception("Could not allocate audio frame");
             }
@@ -66,7 +66,7 @@ namespace FFmpegLib
             // Flushing needs a live context, so it is skipped when Open never ran or already
             // failed.
             if (codecContext != (AVCodecContext*)null)
-                Module1.avcodec_flush_buffers(codecContext);
+                ffmpeg.avcodec_flush_buffers(codecContext);
             this.CleanUp();
             GC.KeepAlive(this);
         }
@@ -74,9 +74,9 @@ namespace FFmpegLib
         private void CleanUp()
         {
             fixed (AVFrame** avFrame = &this.frame)
-                Module1.av_frame_free(avFrame);
+                ffmpeg.av_frame_free(avFrame);
             fixed (AVCodecContext** codecContext = &this.codec_context)
-                Module1.avcodec_free_context(codecContext);
+                ffmpeg.avcodec_free_context(codecContext);
             this.CleanedUp = true;
         }
 

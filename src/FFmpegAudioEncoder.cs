@@ -32,12 +32,12 @@ namespace FFmpegLib
 
         private void CleanUp()
         {
-            Module1.av_audio_fifo_free(this.fifo);
+            ffmpeg.av_audio_fifo_free(this.fifo);
             this.fifo = null;
             fixed (SwrContext** swrContext = &this.swr_ctx)
-                Module1.swr_free(swrContext);
+                ffmpeg.swr_free(swrContext);
             fixed (AVCodecContext** codecContext = &this.enc_ctx)
-                Module1.avcodec_free_context(codecContext);
+                ffmpeg.avcodec_free_context(codecContext);
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

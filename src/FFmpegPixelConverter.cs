@@ -75,8 +75,8 @@ namespace FFmpegLib
                 // The destination frame owns its own buffers, allocated with av_frame_get_buffer
                 // after the size and format are set; the one from an earlier Init is freed first.
                 fixed (AVFrame** avFrame = &this.destFrame)
-                    Module1.av_frame_free(avFrame);
-                this.destFrame = avFrame1 = Module1.av_frame_alloc();
+                    ffmpeg.av_frame_free(avFrame);
+                this.destFrame = avFrame1 = ffmpeg.av_frame_alloc();
                 avFrame1->width = destSize.Width;
                 avFrame1->height = destSize.Height;
                 AVPixelFormat AV_PIX_FMT_NONE;
@@ -115,7 +115,7 @@ namespace FFmpegLib
                 if (AV_PIX_FMT_NONE == AVPixelFormat.AV_PIX_FMT_NONE)
                     throw new Exception("Unsupported pixel format " + destPixFormat.ToString());
                 avFrame1->format = (int)AV_PIX_FMT_NONE;
-                int num1 = Module1.av_frame_get_buffer(this.destFrame, 0);
+                int num1 = ffmpeg.av_frame_get_buffer(this.destFrame, 0);
                 if (num1 < 0)
                     throw new Exception("Could not allocate frame data " + num1);
                 int num2 = 1;
@@ -144,7 +144,7 @@ namespace FFmpegLib
                 AVFrame* avFrame2;
                 // sws_getCachedContext reuses the old context when the parameters match, and
                 // otherwise frees it and returns a new one.
-                this.sws_ctx = Module1.sws_getCachedContext(this.sws_ctx, this.srcWidth, this.srcHeight, this.srcFormat, (avFrame2 = this.destFrame)->width, avFrame2->height, (AVPixelFormat)avFrame2->format, num2, null, null, null);
+                this.sws_ctx = ffmpeg.sws_getCachedContext(this.sws_ctx, this.srcWidth, this.srcHeight, this.srcFormat, (avFrame2 = this.destFrame)->width, avFrame2->height, (AVPixelFormat)avFrame2->format, num2, null, null, null);
                 if ((IntPtr)this.sws_ctx == IntPtr.Zero)
                     throw new Exception("Could not allocate convert context");
                 this.initialized = true;
@@ -162,12 +162,12 @@ namespace FFmpegLib
         {
             FFmpegPixelConverter.logger.TraceEvent(TraceEventType.Verbose, 0, "FFmpegPixelConverter::Close()");
             this.initialized = false;
-            Module1.sws_freeContext(this.sws_ctx);
+            ffmpeg.sws_freeContext(this.sws_ctx);
             this.sws_ctx = null;
             fixed (AVFrame** avFrame = &this.destFrame)
-                Module1.av_frame_free(avFrame);
+                ffmpeg.av_frame_free(avFrame);
             fixed (AVFrame** avFrame = &this.srcFrame)
-                Module1.av_frame_free(avFrame);
+                ffmpeg.av_frame_free(avFrame);
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -84,11 +84,11 @@ namespace FFmpegLib
         {
             this.initialized = false;
             fixed (AVCodecContext** codecContext = &this.encoder_ctx)
-                Module1.avcodec_free_context(codecContext);
-            Module1.sws_freeContext(this.sws_ctx);
+                ffmpeg.avcodec_free_context(codecContext);
+            ffmpeg.sws_freeContext(this.sws_ctx);
             this.sws_ctx = null;
             fixed (AVFrame** avFrame = &this.frame)
-                Module1.av_frame_free(avFrame);
+                ffmpeg.av_frame_free(avFrame);
         }
 
         private bool EncodeFrame(AVFrame* frame)
@@ -102,15 +102,15 @@ namespace FFmpegLib
             AVPacket* avPacket = null;
             try
             {
-                avPacket = Module1.av_packet_alloc();
+                avPacket = ffmpeg.av_packet_alloc();
                 // A null frame would put the encoder into drain mode.
-                int num1 = Module1.avcodec_send_frame(this.encoder_ctx, frame);
+                int num1 = ffmpeg.avcodec_send_frame(this.encoder_ctx, frame);
                 LibAvException.ThrowIfError(num1, "avcodec_send_frame");
                 // Keeps receiving until the encoder reports that it needs more input or has
                 // reached the end.
                 while (num1 >= 0)
                 {
-                    num1 = Module1.avcodec_receive_packet(this.encoder_ctx, avPacket);
+                    num1 = ffmpeg.avcodec_receive_packet(this.encoder_ctx, avPacket);
                     // -11 is EAGAIN, meaning the encoder needs more input, and -541478725 is
                     // AVERROR_EOF; both stop the loop without an error.
                     if (num1 != -11 && num1 != -541478725)
@@ -141,7 +141,7 @@ namespace FFmpegLib
             {
                 // Freed in finally so the packet is not leaked when receive throws.
                 if ((IntPtr)avPacket != IntPtr.Zero)
-                    Module1.av_free_packet(avPacket);
+                    ffmpeg.av_free_packet(avPacket);
             }
             GC.KeepAlive(this);
             return flag;

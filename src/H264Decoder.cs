@@ -40,10 +40,10 @@ namespace FFmpegLib
             FFmpegLib.H264Decoder.logger.TraceEvent(TraceEventType.Verbose, 0, "H264Decoder::Setup(...) " + width1 + "x" + height);
             try
             {
-                AVCodec* avCodec = Module1.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_H264);
+                AVCodec* avCodec = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_H264);
                 if ((IntPtr)avCodec == IntPtr.Zero)
                     throw new LibAvException("Could not find video codec");
-                this.decoder_ctx = Module1.avcodec_alloc_context3(avCodec);
+                this.decoder_ctx = ffmpeg.avcodec_alloc_context3(avCodec);
                 Size size = codecSets.Resolution;
                 int width2 = size.Width;
                 this.decoder_ctx->width = width2;
@@ -57,7 +57,7 @@ namespace FFmpegLib
                     this.decoder_ctx->flags |= 524288;
                 }
                 // This throws on a negative result, and the catch below frees the context.
-                LibAvException.ThrowIfError(Module1.avcodec_open2(this.decoder_ctx, avCodec, (AVDictionary**)null), "avcodec_open2");
+                LibAvException.ThrowIfError(ffmpeg.avcodec_open2(this.decoder_ctx, avCodec, (AVDictionary**)null), "avcodec_open2");
                 // Uses the same flag mapping as Utils.GetSwsFilter, so the two must be kept in
                 // step.
                 ScalingFilter filter = ((PropertySet)codecSets).Get<ScalingFilter>(MediaSettingKeys.Filter);
@@ -140,12 +140,12 @@ namespace FFmpegLib
         {
             this.initialized = false;
             fixed (AVCodecContext** codecContext = &this.decoder_ctx)
-                Module1.avcodec_free_context(codecContext);
+                ffmpeg.avcodec_free_context(codecContext);
             fixed (AVFrame** avFrame = &this.frame)
-                Module1.av_frame_free(avFrame);
+                ffmpeg.av_frame_free(avFrame);
             fixed (AVFrame** avFrame = &this.scaledFrame)
-                Module1.av_frame_free(avFrame);
-            Module1.sws_freeContext(this.sws_ctx);
+                ffmpeg.av_frame_free(avFrame);
+            ffmpeg.sws_freeContext(this.sws_ctx);
             this.sws_ctx = null;
         }
 
@@ -165,7 +165,7 @@ namespace FFmpegLib
             AVFrame* source = frame;
             if (cloneFrame)
             {
-                source = Module1.av_frame_alloc();
+                source = ffmpeg.av_frame_alloc();
                 source->width = frame->width;
                 source->height = frame->height;
                 source->format = frame->format;
@@ -173,12 +173,12 @@ namespace FFmpegLib
                 // because it sizes the planes from them.
                 try
                 {
-                    LibAvException.ThrowIfError(Module1.av_frame_get_buffer(source, 0), "av_frame_get_buffer");
-                    LibAvException.ThrowIfError(Module1.av_frame_copy(source, frame), "av_frame_copy");
+                    LibAvException.ThrowIfError(ffmpeg.av_frame_get_buffer(source, 0), "av_frame_get_buffer");
+                    LibAvException.ThrowIfError(ffmpeg.av_frame_copy(source, frame), "av_frame_copy");
                 }
                 catch (Exception)
                 {
-                    Module1.av_frame_free(&source);
+                    ffmpeg.av_frame_free(&source);
                     throw;
                 }
             }

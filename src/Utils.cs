@@ -28,9 +28,9 @@ namespace FFmpegLib
             List<VideoCodecDescription> encoders = new List<VideoCodecDescription>();
             void* opaque = null;
             AVCodec* codec;
-            while ((codec = Module1.av_codec_iterate(&opaque)) != null)
+            while ((codec = ffmpeg.av_codec_iterate(&opaque)) != null)
             {
-                if (codec->id != codecId || Module1.av_codec_is_encoder(codec) == 0)
+                if (codec->id != codecId || ffmpeg.av_codec_is_encoder(codec) == 0)
                     continue;
                 if (pixFormat != PixFormat.Unknown)
                 {

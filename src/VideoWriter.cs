@@ -29,7 +29,7 @@ namespace FFmpegLib
             try
             {
                 if (this.initialized)
-                    LibAvException.ThrowIfError(Module1.av_write_trailer(this.fmt_ctx), "av_write_trailer");
+                    LibAvException.ThrowIfError(ffmpeg.av_write_trailer(this.fmt_ctx), "av_write_trailer");
             }
             catch (Exception ex)
             {
@@ -45,12 +45,12 @@ namespace FFmpegLib
         private void CleanUp()
         {
             this.initialized = false;
-            Module1.avformat_free_context(this.fmt_ctx);
+            ffmpeg.avformat_free_context(this.fmt_ctx);
             this.fmt_ctx = null;
             fixed (byte** data = &this.extradata)
-                Module1.av_freep(data);
+                ffmpeg.av_freep(data);
             fixed (sbyte** name = &this.filename)
-                Module1.av_freep(name);
+                ffmpeg.av_freep(name);
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
