@@ -33,18 +33,18 @@ namespace FFmpegLib
                 // consulted, and only the sample rate and channels are used.
                 AVCodec* avCodec1 = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_PCM_MULAW);
                 this.codec = avCodec1;
-                if ((IntPtr)avCodec1 == IntPtr.Zero)
+                if (avCodec1 == null)
                     throw new Exception("Unsupported audio codec format!");
                 this.codec_context = ffmpeg.avcodec_alloc_context3(avCodec1);
                 this.codec_context->sample_rate = srcParams.SampleRate;
                 this.codec_context->channels = srcParams.Channels;
                 // Sample rate and channel count must be written into the context before
                 // avcodec_open2, because the codec reads them when it opens.
-                if (ffmpeg.avcodec_open2(this.codec_context, this.codec, (AVDictionary**)null) < 0)
+                if (ffmpeg.avcodec_open2(this.codec_context, this.codec, null) < 0)
                     throw new Exception("Unable to open audio codec");
                 AVFrame* avFrame;
                 this.frame = avFrame = ffmpeg.av_frame_alloc();
-                if ((IntPtr)avFrame == IntPtr.Zero)
+                if (avFrame == null)
                     throw new Exception("Could not allocate audio frame");
             }
             catch (Exception)
@@ -65,7 +65,7 @@ namespace FFmpegLib
             AVCodecContext* codecContext = this.codec_context;
             // Flushing needs a live context, so it is skipped when Open never ran or already
             // failed.
-            if (codecContext != (AVCodecContext*)null)
+            if (codecContext != null)
                 ffmpeg.avcodec_flush_buffers(codecContext);
             this.CleanUp();
             GC.KeepAlive(this);

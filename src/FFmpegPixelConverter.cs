@@ -145,7 +145,7 @@ namespace FFmpegLib
                 // sws_getCachedContext reuses the old context when the parameters match, and
                 // otherwise frees it and returns a new one.
                 this.sws_ctx = ffmpeg.sws_getCachedContext(this.sws_ctx, this.srcWidth, this.srcHeight, this.srcFormat, (avFrame2 = this.destFrame)->width, avFrame2->height, (AVPixelFormat)avFrame2->format, num2, null, null, null);
-                if ((IntPtr)this.sws_ctx == IntPtr.Zero)
+                if (this.sws_ctx == null)
                     throw new Exception("Could not allocate convert context");
                 this.initialized = true;
             }

@@ -140,7 +140,7 @@ namespace FFmpegLib
             finally
             {
                 // Freed in finally so the packet is not leaked when receive throws.
-                if ((IntPtr)avPacket != IntPtr.Zero)
+                if (avPacket != null)
                     ffmpeg.av_free_packet(avPacket);
             }
             GC.KeepAlive(this);

@@ -41,7 +41,7 @@ namespace FFmpegLib
             try
             {
                 AVCodec* avCodec = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_H264);
-                if ((IntPtr)avCodec == IntPtr.Zero)
+                if (avCodec == null)
                     throw new LibAvException("Could not find video codec");
                 this.decoder_ctx = ffmpeg.avcodec_alloc_context3(avCodec);
                 Size size = codecSets.Resolution;
@@ -57,10 +57,10 @@ namespace FFmpegLib
                     this.decoder_ctx->flags |= 524288;
                 }
                 // This throws on a negative result, and the catch below frees the context.
-                LibAvException.ThrowIfError(ffmpeg.avcodec_open2(this.decoder_ctx, avCodec, (AVDictionary**)null), "avcodec_open2");
+                LibAvException.ThrowIfError(ffmpeg.avcodec_open2(this.decoder_ctx, avCodec, null), "avcodec_open2");
                 // Uses the same flag mapping as Utils.GetSwsFilter, so the two must be kept in
                 // step.
-                ScalingFilter filter = ((PropertySet)codecSets).Get<ScalingFilter>(MediaSettingKeys.Filter);
+                ScalingFilter filter = codecSets.Get<ScalingFilter>(MediaSettingKeys.Filter);
                 int num3 = 1;
                 switch (filter)
                 {
@@ -87,10 +87,10 @@ namespace FFmpegLib
                 this.destSize = Size.Empty;
                 // Conversion is needed if either DestSize or DestFormat is present in the
                 // settings.
-                if (((PropertySet)codecSets).TryGet<Size>("DestSize", out this.destSize))
+                if (codecSets.TryGet<Size>("DestSize", out this.destSize))
                     this.needConvert = true;
                 PixFormat pixFormat = PixFormat.Unknown;
-                if (((PropertySet)codecSets).TryGet<PixFormat>("DestFormat", out pixFormat))
+                if (codecSets.TryGet<PixFormat>("DestFormat", out pixFormat))
                 {
                     // A DestFormat that is not listed leaves AV_PIX_FMT_NONE while needConvert is
                     // still set.
