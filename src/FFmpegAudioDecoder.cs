@@ -31,20 +31,18 @@ namespace FFmpegLib
             {
                 // The decoder is always the mu-law PCM one; the codec in the settings is never
                 // consulted, and only the sample rate and channels are used.
-                AVCodec* avCodec1 = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_PCM_MULAW);
-                this.codec = avCodec1;
-                if (avCodec1 == null)
+                this.codec = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_PCM_MULAW);
+                if (this.codec == null)
                     throw new Exception("Unsupported audio codec format!");
-                this.codec_context = ffmpeg.avcodec_alloc_context3(avCodec1);
+                this.codec_context = ffmpeg.avcodec_alloc_context3(this.codec);
                 this.codec_context->sample_rate = srcParams.SampleRate;
                 this.codec_context->channels = srcParams.Channels;
                 // Sample rate and channel count must be written into the context before
                 // avcodec_open2, because the codec reads them when it opens.
                 if (ffmpeg.avcodec_open2(this.codec_context, this.codec, null) < 0)
                     throw new Exception("Unable to open audio codec");
-                AVFrame* avFrame;
-                this.frame = avFrame = ffmpeg.av_frame_alloc();
-                if (avFrame == null)
+                this.frame = ffmpeg.av_frame_alloc();
+                if (this.frame == null)
                     throw new Exception("Could not allocate audio frame");
             }
             catch (Exception)

@@ -71,14 +71,13 @@ namespace FFmpegLib
                 this.srcFormat = avPixelFormat1;
                 if (avPixelFormat1 == AVPixelFormat.AV_PIX_FMT_NONE)
                     throw new Exception("Unsupported pixel format " + srcPixFormat.ToString());
-                AVFrame* avFrame1;
                 // The destination frame owns its own buffers, allocated with av_frame_get_buffer
                 // after the size and format are set; the one from an earlier Init is freed first.
                 fixed (AVFrame** avFrame = &this.destFrame)
                     ffmpeg.av_frame_free(avFrame);
-                this.destFrame = avFrame1 = ffmpeg.av_frame_alloc();
-                avFrame1->width = destSize.Width;
-                avFrame1->height = destSize.Height;
+                this.destFrame = ffmpeg.av_frame_alloc();
+                this.destFrame->width = destSize.Width;
+                this.destFrame->height = destSize.Height;
                 AVPixelFormat AV_PIX_FMT_NONE;
                 switch (destPixFormat)
                 {
@@ -114,7 +113,7 @@ namespace FFmpegLib
                 // AV_PIX_FMT_NONE.
                 if (AV_PIX_FMT_NONE == AVPixelFormat.AV_PIX_FMT_NONE)
                     throw new Exception("Unsupported pixel format " + destPixFormat.ToString());
-                avFrame1->format = (int)AV_PIX_FMT_NONE;
+                this.destFrame->format = (int)AV_PIX_FMT_NONE;
                 int num1 = ffmpeg.av_frame_get_buffer(this.destFrame, 0);
                 if (num1 < 0)
                     throw new Exception("Could not allocate frame data " + num1);
@@ -141,10 +140,9 @@ namespace FFmpegLib
                         break;
                 }
                 this.swsFilter = num2;
-                AVFrame* avFrame2;
                 // sws_getCachedContext reuses the old context when the parameters match, and
                 // otherwise frees it and returns a new one.
-                this.sws_ctx = ffmpeg.sws_getCachedContext(this.sws_ctx, this.srcWidth, this.srcHeight, this.srcFormat, (avFrame2 = this.destFrame)->width, avFrame2->height, (AVPixelFormat)avFrame2->format, num2, null, null, null);
+                this.sws_ctx = ffmpeg.sws_getCachedContext(this.sws_ctx, this.srcWidth, this.srcHeight, this.srcFormat, this.destFrame->width, this.destFrame->height, (AVPixelFormat)this.destFrame->format, num2, null, null, null);
                 if (this.sws_ctx == null)
                     throw new Exception("Could not allocate convert context");
                 this.initialized = true;

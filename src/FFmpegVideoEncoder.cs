@@ -120,11 +120,9 @@ namespace FFmpegLib
                         double framePacketTime = this.GetPacketTime(avPacket, this.useOriginalTs);
                         // Packet flag bit 1 marks a keyframe.
                         bool cleanPoint = (avPacket->flags & 1) != 0;
-                        IntPtr data = (IntPtr)avPacket->data;
-                        int num2 = avPacket->size;
                         Action<IntPtr, int, double, bool> action = dataEncoded;
                         if (action != null)
-                            action(data, num2, framePacketTime, cleanPoint);
+                            action((IntPtr)avPacket->data, avPacket->size, framePacketTime, cleanPoint);
 
                         // The result is true only if the last call to receive produced a packet;
                         // the loop always ends on a stop code, which sets it back to false.
@@ -160,13 +158,12 @@ namespace FFmpegLib
         /// </summary>
         private long GetFramePts(double frameTime, [MarshalAs(UnmanagedType.U1)] bool useOriginalTs)
         {
-            long frameNum = this.frameNum;
-            long num = frameNum;
+            long num = this.frameNum;
             if (useOriginalTs)
                 num = (long)(frameTime * 1000000.00000000000);
             this.lastTime = frameTime;
             // The counter advances in both modes.
-            this.frameNum = frameNum + 1L;
+            ++this.frameNum;
             return num;
         }
 

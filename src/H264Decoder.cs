@@ -33,23 +33,15 @@ namespace FFmpegLib
 
         public void Setup(VideoCodecSettings codecSets)
         {
-            Size resolution = codecSets.Resolution;
-            int width1 = resolution.Width;
-            resolution = codecSets.Resolution;
-            int height = resolution.Height;
-            FFmpegLib.H264Decoder.logger.TraceEvent(TraceEventType.Verbose, 0, "H264Decoder::Setup(...) " + width1 + "x" + height);
+            FFmpegLib.H264Decoder.logger.TraceEvent(TraceEventType.Verbose, 0, "H264Decoder::Setup(...) " + codecSets.Resolution.Width + "x" + codecSets.Resolution.Height);
             try
             {
                 AVCodec* avCodec = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_H264);
                 if (avCodec == null)
                     throw new LibAvException("Could not find video codec");
                 this.decoder_ctx = ffmpeg.avcodec_alloc_context3(avCodec);
-                Size size = codecSets.Resolution;
-                int width2 = size.Width;
-                this.decoder_ctx->width = width2;
-                size = codecSets.Resolution;
-                int height1 = size.Height;
-                this.decoder_ctx->height = height1;
+                this.decoder_ctx->width = codecSets.Resolution.Width;
+                this.decoder_ctx->height = codecSets.Resolution.Height;
                 if (codecSets.LowLatency)
                 {
                     // 524288 is 1 << 19, the low-delay flag bit, which is ORed into the context
@@ -190,8 +182,7 @@ namespace FFmpegLib
             {
                 do
                 {
-                    FrameBuffer frameBuffer = new FrameBuffer((IntPtr)source->data[num], source->linesize[num]);
-                    buffer[num] = frameBuffer;
+                    buffer[num] = new FrameBuffer((IntPtr)source->data[num], source->linesize[num]);
                     ++num;
                 }
                 while (num < buffer.Length);
