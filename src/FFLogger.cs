@@ -71,6 +71,6 @@ namespace FFmpegLib
         public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
 
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate void AvLogDelegate(void* __unnamed000, int __unnamed001, sbyte* __unnamed002, sbyte* varg);
+        private delegate void AvLogDelegate(void* avcl, int level, sbyte* fmt, sbyte* vl);
     }
 }

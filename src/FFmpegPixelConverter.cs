@@ -78,42 +78,42 @@ namespace FFmpegLib
                 this.destFrame = ffmpeg.av_frame_alloc();
                 this.destFrame->width = destSize.Width;
                 this.destFrame->height = destSize.Height;
-                AVPixelFormat AV_PIX_FMT_NONE;
+                AVPixelFormat destAVPixelFormat;
                 switch (destPixFormat)
                 {
                     case PixFormat.BGR565:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_RGB565LE;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_RGB565LE;
                         break;
                     case PixFormat.BGR24:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_BGR24;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_BGR24;
                         break;
                     case PixFormat.BGR32:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_BGRA;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_BGRA;
                         break;
                     case PixFormat.NV12:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_NV12;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_NV12;
                         break;
                     case PixFormat.I420:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_YUV420P;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_YUV420P;
                         break;
                     case PixFormat.I422:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_YUV422P;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_YUV422P;
                         break;
                     case PixFormat.I444:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_YUV444P;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_YUV444P;
                         break;
                     case PixFormat.GRAY8:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_GRAY8;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_GRAY8;
                         break;
                     default:
-                        AV_PIX_FMT_NONE = AVPixelFormat.AV_PIX_FMT_NONE;
+                        destAVPixelFormat = AVPixelFormat.AV_PIX_FMT_NONE;
                         break;
                 }
                 // Checked before the format is stored, so av_frame_get_buffer is never called with
                 // AV_PIX_FMT_NONE.
-                if (AV_PIX_FMT_NONE == AVPixelFormat.AV_PIX_FMT_NONE)
+                if (destAVPixelFormat == AVPixelFormat.AV_PIX_FMT_NONE)
                     throw new Exception("Unsupported pixel format " + destPixFormat.ToString());
-                this.destFrame->format = (int)AV_PIX_FMT_NONE;
+                this.destFrame->format = (int)destAVPixelFormat;
                 int num1 = ffmpeg.av_frame_get_buffer(this.destFrame, 0);
                 if (num1 < 0)
                     throw new Exception("Could not allocate frame data " + num1);

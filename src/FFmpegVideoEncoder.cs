@@ -46,12 +46,12 @@ namespace FFmpegLib
         }
 
         [SpecialName]
-        protected void raise_DataEncoded(IntPtr value0, int value1, double value2, [MarshalAs(UnmanagedType.U1)] bool value3)
+        protected void raise_DataEncoded(IntPtr ptr, int size, double time, [MarshalAs(UnmanagedType.U1)] bool cleanPoint)
         {
             Action<IntPtr, int, double, bool> action = dataEncoded;
             if (action == null)
                 return;
-            action(value0, value1, value2, value3);
+            action(ptr, size, time, cleanPoint);
         }
 
         public virtual Size Resoulution => resolution;

@@ -213,17 +213,17 @@ namespace FFmpegLib
         /// </summary>
         internal static AVCodecID GetVideoCodecId(VideoCodingFormat videoFormat)
         {
-            AVCodecID AV_CODEC_ID_NONE = AVCodecID.AV_CODEC_ID_NONE;
+            AVCodecID codecId = AVCodecID.AV_CODEC_ID_NONE;
             switch (videoFormat)
             {
                 case VideoCodingFormat.H264:
-                    AV_CODEC_ID_NONE = AVCodecID.AV_CODEC_ID_H264;
+                    codecId = AVCodecID.AV_CODEC_ID_H264;
                     break;
                 case VideoCodingFormat.JPEG:
-                    AV_CODEC_ID_NONE = AVCodecID.AV_CODEC_ID_MJPEG;
+                    codecId = AVCodecID.AV_CODEC_ID_MJPEG;
                     break;
             }
-            return AV_CODEC_ID_NONE;
+            return codecId;
         }
     }
 }
