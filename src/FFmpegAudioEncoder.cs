@@ -20,10 +20,10 @@ namespace FFmpegLib
 
         public FFmpegAudioEncoder()
         {
-            // The source defaults are 48000 Hz float samples with channel layout value 3 and a
+            // The source defaults are 48000 Hz float samples with the stereo channel layout and a
             // channel count of zero.
             src_nb_channels = 0;
-            src_ch_layout = 3L;
+            src_ch_layout = ffmpeg.AV_CH_LAYOUT_STEREO;
             src_rate = 48000;
             src_sample_fmt = AVSampleFormat.AV_SAMPLE_FMT_FLT;
         }

@@ -160,7 +160,7 @@ namespace FFmpegLib
         {
             long num = this.frameNum;
             if (useOriginalTs)
-                num = (long)(frameTime * 1000000.00000000000);
+                num = (long)(frameTime * 1000000.0);
             this.lastTime = frameTime;
             // The counter advances in both modes.
             ++this.frameNum;

@@ -33,7 +33,7 @@ namespace FFmpegLib
 
         public void Setup(VideoCodecSettings codecSets)
         {
-            FFmpegLib.H264Decoder.logger.TraceEvent(TraceEventType.Verbose, 0, "H264Decoder::Setup(...) " + codecSets.Resolution.Width + "x" + codecSets.Resolution.Height);
+            H264Decoder.logger.TraceEvent(TraceEventType.Verbose, 0, "H264Decoder::Setup(...) " + codecSets.Resolution.Width + "x" + codecSets.Resolution.Height);
             try
             {
                 AVCodec* avCodec = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_H264);
@@ -143,7 +143,7 @@ namespace FFmpegLib
 
         public void Close()
         {
-            FFmpegLib.H264Decoder.logger.TraceEvent(TraceEventType.Verbose, 0, "H264Decoder::Close()");
+            H264Decoder.logger.TraceEvent(TraceEventType.Verbose, 0, "H264Decoder::Close()");
             this.CleanUp();
         }
 
