@@ -40,36 +40,36 @@ namespace FFmpegLib
                 this.initialized = false;
                 this.srcWidth = srcSize.Width;
                 this.srcHeight = srcSize.Height;
-                AVPixelFormat avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_NONE;
+                AVPixelFormat srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_NONE;
                 switch (srcPixFormat)
                 {
                     case PixFormat.BGR565:
-                        avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_RGB565LE;
+                        srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_RGB565LE;
                         break;
                     case PixFormat.BGR24:
-                        avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_BGR24;
+                        srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_BGR24;
                         break;
                     case PixFormat.BGR32:
-                        avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_BGRA;
+                        srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_BGRA;
                         break;
                     case PixFormat.NV12:
-                        avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_NV12;
+                        srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_NV12;
                         break;
                     case PixFormat.I420:
-                        avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_YUV420P;
+                        srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_YUV420P;
                         break;
                     case PixFormat.I422:
-                        avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_YUV422P;
+                        srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_YUV422P;
                         break;
                     case PixFormat.I444:
-                        avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_YUV444P;
+                        srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_YUV444P;
                         break;
                     case PixFormat.GRAY8:
-                        avPixelFormat1 = AVPixelFormat.AV_PIX_FMT_GRAY8;
+                        srcAVPixelFormat = AVPixelFormat.AV_PIX_FMT_GRAY8;
                         break;
                 }
-                this.srcFormat = avPixelFormat1;
-                if (avPixelFormat1 == AVPixelFormat.AV_PIX_FMT_NONE)
+                this.srcFormat = srcAVPixelFormat;
+                if (srcAVPixelFormat == AVPixelFormat.AV_PIX_FMT_NONE)
                     throw new Exception("Unsupported pixel format " + srcPixFormat.ToString());
                 // The destination frame owns its own buffers, allocated with av_frame_get_buffer
                 // after the size and format are set; the one from an earlier Init is freed first.
